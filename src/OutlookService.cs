@@ -195,7 +195,10 @@ namespace EtikettenDruck
         {
             if (app != null) return;
 
-            Type type = Type.GetTypeFromProgID("Outlook.Application");
+            Type type;
+            // Mono has no COM: there the stand-in assembly "Outlook" beside the program is used.
+            try { type = Type.GetTypeFromProgID("Outlook.Application"); }
+            catch (NotImplementedException) { type = Type.GetType("Outlook.Application, Outlook"); }
             if (type == null)
                 throw new InvalidOperationException(
                     "Das klassische Outlook wurde auf diesem Computer nicht gefunden.");
