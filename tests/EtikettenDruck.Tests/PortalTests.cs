@@ -111,6 +111,17 @@ namespace EtikettenDruck.Tests
         }
 
         [Fact]
+        public void RefreshAtStartStagesAnOfferedUpdate()
+        {
+            Offer("1.0.1", "1.0.1.0");
+            settings.Save();
+            var check = Path.Combine(root, "pruefung.txt");
+            using (var form = new MainForm(Settings.Load(), true, null, check, null, 0))
+                System.Windows.Forms.Application.Run(form);
+            Assert.Contains("bereitliegend: 1.0.1", File.ReadAllText(check));
+        }
+
+        [Fact]
         public async Task ConfirmRemovesStagedFile()
         {
             Offer("1.0.1", "1.0.1.0");
