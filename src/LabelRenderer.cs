@@ -59,8 +59,8 @@ namespace EtikettenDruck
             float width = Math.Max(1f, rect.Width - 2 * settings.LabelPadding);
             // A block taller than the label starts at its top edge.
             float y = rect.Y + Math.Max(0f, (rect.Height - lines.Count * lineHeight) / 2f);
-            Region clip = g.Clip;
-            g.SetClip(rect);
+            System.Drawing.Drawing2D.GraphicsState state = g.Save();
+            g.SetClip(rect, System.Drawing.Drawing2D.CombineMode.Intersect);
             using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.Character })
             {
                 foreach (string line in lines)
@@ -69,7 +69,7 @@ namespace EtikettenDruck
                     y += lineHeight;
                 }
             }
-            g.Clip = clip;
+            g.Restore(state);
         }
     }
 }
