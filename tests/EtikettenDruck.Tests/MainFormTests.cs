@@ -33,8 +33,7 @@ namespace EtikettenDruck.Tests
         {
             string folder = NewDataFolder();
             string check = Path.Combine(folder, "pruefung.txt"), picture = Path.Combine(folder, "bild.png");
-            using (MainForm run = new MainForm(Settings.Load(), true, picture, check, null, 0))
-                Application.Run(run);
+            RunProgram("--demo", "--bild", picture, "--pruefung", check);
             string[] lines = File.ReadAllLines(check);
             Assert.Contains("Kontakte: 380", lines);
             Assert.Contains("Ordner in Auswahl: 0", lines);

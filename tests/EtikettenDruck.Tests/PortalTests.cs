@@ -116,8 +116,7 @@ namespace EtikettenDruck.Tests
             Offer("1.0.1", "1.0.1.0");
             settings.Save();
             var check = Path.Combine(root, "pruefung.txt");
-            using (var form = new MainForm(Settings.Load(), true, null, check, null, 0))
-                System.Windows.Forms.Application.Run(form);
+            TestSupport.RunProgram("--demo", "--pruefung", check);
             Assert.Contains("bereitliegend: 1.0.1", File.ReadAllText(check));
         }
 

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -19,6 +21,23 @@ namespace EtikettenDruck.Tests
             Environment.SetEnvironmentVariable("ETIKETTENDRUCK_DATEN", folder);
             Environment.SetEnvironmentVariable("ETIKETTENDRUCK_PORTAL", null);
             return folder;
+        }
+
+        /// <summary>
+        /// Starts EtikettenDruck.exe as a process of its own, as its users do (under Mono through mono),
+        /// with this process's environment, and fails when it does not end within a minute.
+        /// </summary>
+        public static void RunProgram(params string[] args)
+        {
+            string exe = typeof(MainForm).Assembly.Location;
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            string arguments = string.Join(" ", (mono ? new[] { exe } : new string[0]).Concat(args).Select(a => "\"" + a + "\""));
+            using (Process program = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, arguments) { UseShellExecute = false }))
+            {
+                if (program.WaitForExit(60000)) return;
+                program.Kill();
+                Assert.Fail("EtikettenDruck.exe " + arguments + " did not end within a minute.");
+            }
         }
 
         /// <summary>A private field of the main window, as the window itself uses it.</summary>
