@@ -29,14 +29,14 @@ namespace EtikettenDruck.Tests
         /// </summary>
         public static void RunProgram(params string[] args)
         {
-            string exe = typeof(MainForm).Assembly.Location;
+            string exe = new Uri(typeof(MainForm).Assembly.CodeBase).LocalPath;   // the build folder, not a shadow copy
             bool mono = Type.GetType("Mono.Runtime") != null;
             string arguments = string.Join(" ", (mono ? new[] { exe } : new string[0]).Concat(args).Select(a => "\"" + a + "\""));
             using (Process program = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, arguments) { UseShellExecute = false }))
             {
                 if (program.WaitForExit(60000)) return;
                 program.Kill();
-                Assert.Fail("EtikettenDruck.exe " + arguments + " did not end within a minute.");
+                Assert.Fail("The program (" + arguments + ") did not end within a minute.");
             }
         }
 
