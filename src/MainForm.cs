@@ -583,7 +583,14 @@ namespace EtikettenDruck
                 }
             }
             catch (Exception) { if (!IsDisposed) status.Text = "Die Notizen konnten nicht vollständig gelesen werden; der Filter berücksichtigt bei langen Notizen nur den Anfang."; }
-            finally { notesLoading = false; }
+            finally
+            {
+                notesLoading = false;
+                // A folder loaded or reloaded meanwhile found this run busy, so its notes are read
+                // now.
+                if (!IsDisposed && !ReferenceEquals(all, list) && filterRows.Any(r => r.Rule.Field == FilterField.Notes))
+                    EnsureNotesAsync();
+            }
         }
 
         void ResetFilters()

@@ -203,9 +203,12 @@ namespace EtikettenDruck
                 throw new InvalidOperationException(
                     "Das klassische Outlook wurde auf diesem Computer nicht gefunden.");
 
-            app = Activator.CreateInstance(type);
-            ns = app.GetType().InvokeMember("GetNamespace",
-                BindingFlags.InvokeMethod, null, app, new object[] { "MAPI" });
+            // app is set only once the namespace is there, so a failed request connects anew
+            // next time.
+            object created = Activator.CreateInstance(type);
+            ns = created.GetType().InvokeMember("GetNamespace",
+                BindingFlags.InvokeMethod, null, created, new object[] { "MAPI" });
+            app = created;
         }
 
         // -----------------------------------------------------------------

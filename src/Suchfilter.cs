@@ -165,6 +165,7 @@ namespace EtikettenDruck
             };
             ToolTip tip = new ToolTip();
             tip.SetToolTip(btnRemove, "Diesen Filter entfernen");
+            Disposed += delegate { tip.Dispose(); };
 
             Controls.AddRange(new Control[] { cboField, cboOp, btnRemove, cboValue, lblTo, txtValue2 });
 

@@ -1,7 +1,15 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
+using static EtikettenDruck.Tests.TestSupport;
 
 namespace EtikettenDruck.Tests
 {
@@ -44,6 +52,79 @@ namespace EtikettenDruck.Tests
                 await service.DisconnectAsync();
                 var again = await service.LoadContactsAsync(folder, null);
                 Assert.Contains(again, c => c.LastName == "Brinkmann");
+            }
+        }
+
+        [Fact]
+        public async Task Job3_ConnectsAnewAfterTheNamespaceFailedOnce()
+        {
+            // Without its data file the stand-in's GetNamespace fails, as Outlook's does when the
+            // profile prompt is cancelled.
+            string data = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Outlook.Application).Assembly.CodeBase).LocalPath), "Kontakte.xml");
+            using (var service = new OutlookService())
+            {
+                File.Move(data, data + ".weg");
+                try { await Assert.ThrowsAnyAsync<Exception>(() => service.ScanFoldersAsync()); }
+                finally { File.Move(data + ".weg", data); }
+                Assert.Equal(2, (await service.ScanFoldersAsync()).Count);
+            }
+        }
+
+        [Fact]
+        public void Job6_NotesOfAFolderReloadedWhileNotesAreReadAreReadInFull()
+        {
+            NewDataFolder();
+            using (var service = new OutlookService())
+            using (var form = new MainForm(new Settings(), false, null, null, null, 0))
+            {
+                // A new row, as "+ Filter hinzufügen" adds it. The context is set after the
+                // window and its row are built, since building them installs a context of their own.
+                Call(form, "AddFilterRow", (object)null);
+                SynchronizationContext before = SynchronizationContext.Current;
+                var window = new PostedWork();
+                SynchronizationContext.SetSynchronizationContext(window);
+                try
+                {
+                    typeof(MainForm).GetField("outlook", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, service);
+                    FolderInfo folder = service.GetDefaultFolderAsync().Result;
+                    Task load = (Task)Call(form, "LoadContactsAsync", folder, true);
+                    window.RunUntil(() => load.IsCompleted);
+                    // The folder's reload holds the Outlook thread while "Notizen" is chosen, so it
+                    // is handed on while those notes are still being read.
+                    var held = new Held();
+                    Task<List<Contact>> reload = service.LoadContactsAsync(folder, held);
+                    Get<ComboBox>(Get<List<FilterRow>>(form, "filterRows")[0], "cboField").SelectedIndex = (int)FilterField.Notes;
+                    held.Go.Set();
+                    List<Contact> reloaded = reload.Result;
+                    Call(form, "SetContacts", reloaded);
+                    window.RunUntil(() => reloaded.All(c => c.NotesComplete));
+                    Assert.All(reloaded, c => Assert.True(c.NotesComplete, c.LastName));
+                }
+                finally { SynchronizationContext.SetSynchronizationContext(before); }
+            }
+        }
+
+        /// <summary>Holds the Outlook thread at a load's first count until Go is set.</summary>
+        private sealed class Held : IProgress<int>
+        {
+            public readonly ManualResetEventSlim Go = new ManualResetEventSlim();
+
+            public void Report(int value) { Go.Wait(); }
+        }
+
+        /// <summary>The window's thread: work posted back to it runs when the test lets it.</summary>
+        private sealed class PostedWork : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> posted = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback d, object state) { posted.Add(() => d(state)); }
+
+            /// <summary>Runs posted work until done holds, for at most ten seconds.</summary>
+            public void RunUntil(Func<bool> done)
+            {
+                Action work;
+                for (Stopwatch watch = Stopwatch.StartNew(); !done() && watch.Elapsed.TotalSeconds < 10; )
+                    if (posted.TryTake(out work, 10)) work();
             }
         }
 
