@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -19,7 +20,7 @@ namespace EtikettenDruck.Tests
         private const string Mailbox = "Postfach - Jana Albers\\";
 
         [Fact]
-        public async Task Job1_DefaultFolderLoadsContactsOnly_ThenOnlyContactFoldersAreOffered()
+        public async Task DefaultFolderLoadsContactsOnly_ThenOnlyContactFoldersAreOffered()
         {
             using (var service = new OutlookService())
             {
@@ -42,7 +43,7 @@ namespace EtikettenDruck.Tests
         }
 
         [Fact]
-        public async Task Job3_OtherFolderLoads_AndReconnectsAfterDisconnect()
+        public async Task OtherFolderLoads_AndReconnectsAfterDisconnect()
         {
             using (var service = new OutlookService())
             {
@@ -56,7 +57,7 @@ namespace EtikettenDruck.Tests
         }
 
         [Fact]
-        public async Task Job3_ConnectsAnewAfterTheNamespaceFailedOnce()
+        public async Task ConnectsAnewAfterTheNamespaceFailedOnce()
         {
             // Without its data file the stand-in's GetNamespace fails, as Outlook's does when the
             // profile prompt is cancelled.
@@ -71,7 +72,7 @@ namespace EtikettenDruck.Tests
         }
 
         [Fact]
-        public void Job6_NotesOfAFolderReloadedWhileNotesAreReadAreReadInFull()
+        public void NotesOfAFolderReloadedWhileNotesAreReadAreReadInFull()
         {
             NewDataFolder();
             using (var service = new OutlookService())
@@ -85,7 +86,7 @@ namespace EtikettenDruck.Tests
                 SynchronizationContext.SetSynchronizationContext(window);
                 try
                 {
-                    typeof(MainForm).GetField("outlook", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, service);
+                    typeof(MainForm).GetField("outlook", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, service);
                     FolderInfo folder = service.GetDefaultFolderAsync().Result;
                     Task load = (Task)Call(form, "LoadContactsAsync", folder, true);
                     window.RunUntil(() => load.IsCompleted);
@@ -129,7 +130,7 @@ namespace EtikettenDruck.Tests
         }
 
         [Fact]
-        public async Task Job6_LongNotesAreIncomplete_AndAreReadInFull()
+        public async Task LongNotesAreIncomplete_AndAreReadInFull()
         {
             using (var service = new OutlookService())
             {
@@ -149,7 +150,7 @@ namespace EtikettenDruck.Tests
         }
 
         [Fact]
-        public async Task Job12_DetailsHavePhotoNotesAndUserField_AndDisplayReachesOutlook()
+        public async Task DetailsHavePhotoNotesAndUserField_AndDisplayReachesOutlook()
         {
             using (var service = new OutlookService())
             {
