@@ -70,11 +70,11 @@ namespace EtikettenDruck
                 TabStop = false,
             };
             body.BackColor = Theme.Surface;
-            Panel textBox = new Panel {
+            Panel bodyPanel = new Panel {
                 Dock = DockStyle.Fill,
                 Padding = new Padding(S(22), S(14), S(6), S(6)),
             };
-            textBox.Controls.Add(body);
+            bodyPanel.Controls.Add(body);
 
             Panel footer = new Panel {
                 Dock = DockStyle.Bottom,
@@ -115,7 +115,7 @@ namespace EtikettenDruck
 
             // Docking lays out the last added control first. Header and footer therefore take
             // their edges, and the fill panel, added first, gets only the space left between them.
-            Controls.Add(textBox);
+            Controls.Add(bodyPanel);
             Controls.Add(footer);
             Controls.Add(header);
             // Both Enter and Esc close the preview.
@@ -172,7 +172,7 @@ namespace EtikettenDruck
             int textLeft = margin + size + S(16);
             // Keeps the text rectangle positive when the window is very narrow.
             int textWidth = Math.Max(10, header.Width - textLeft - S(16));
-            bool two = details.Subtitle.Length > 0;
+            bool hasSubtitle = details.Subtitle.Length > 0;
 
             using (SolidBrush name = new SolidBrush(Theme.Text))
             using (SolidBrush sub = new SolidBrush(Theme.Muted))
@@ -181,10 +181,10 @@ namespace EtikettenDruck
                 float subHeight = subFont.GetHeight(g);
                 // The name block is centred vertically. A second line, plus a 2-pixel gap, counts
                 // only when there is a subtitle.
-                float blockHeight = nameHeight + (two ? subHeight + S(2) : 0);
+                float blockHeight = nameHeight + (hasSubtitle ? subHeight + S(2) : 0);
                 float y = (header.Height - blockHeight) / 2f;
                 g.DrawString(details.Name, nameFont, name, new RectangleF(textLeft - S(2), y, textWidth, nameHeight + 2), format);
-                if (two)
+                if (hasSubtitle)
                     g.DrawString(details.Subtitle, subFont, sub, new RectangleF(textLeft, y + nameHeight + S(2), textWidth, subHeight + 2), format);
             }
 

@@ -114,37 +114,37 @@ namespace EtikettenDruck
                 { c.JobTitle, (c.FullName.Length > 0 ? c.Company : ""), c.Department }
                 .Where(s => s.Length > 0));
             // die Felder des Kontakts, je Abschnitt
-            DetailSection nSec = new DetailSection();
-            nSec.Title = "Name";
-            nSec.Add("Vorname", c.FirstName);
-            nSec.Add("Nachname", c.LastName);
-            nSec.Add("Speichern unter", c.FileAs);
-            d.Add(nSec);
-            DetailSection fSec = new DetailSection();
-            fSec.Title = "Firma";
-            fSec.Add("Firma", c.Company);
-            fSec.Add("Abteilung", c.Department);
-            fSec.Add("Position", c.JobTitle);
-            d.Add(fSec);
-            DetailSection aSec = new DetailSection();
-            aSec.Title = "Adressen";
+            DetailSection nameSection = new DetailSection();
+            nameSection.Title = "Name";
+            nameSection.Add("Vorname", c.FirstName);
+            nameSection.Add("Nachname", c.LastName);
+            nameSection.Add("Speichern unter", c.FileAs);
+            d.Add(nameSection);
+            DetailSection companySection = new DetailSection();
+            companySection.Title = "Firma";
+            companySection.Add("Firma", c.Company);
+            companySection.Add("Abteilung", c.Department);
+            companySection.Add("Position", c.JobTitle);
+            d.Add(companySection);
+            DetailSection addressSection = new DetailSection();
+            addressSection.Title = "Adressen";
             Func<Address, string> line = delegate(Address a)
             {
                 // Unlike Lines, this keeps the street as one block and includes State.
                 return string.Join("\n", new[] { a.Street, (a.PostalCode + " " + a.City).Trim(), a.State, a.Country }
                     .Where(s => s.Length > 0));
             };
-            aSec.Add("Postanschrift", line(c.Mailing));
-            aSec.Add("Geschäftlich", line(c.Business));
-            aSec.Add("Privat", line(c.Home));
-            aSec.Add("Weitere", line(c.Other));
-            d.Add(aSec);
-            DetailSection sSec = new DetailSection();
-            sSec.Title = "Sonstiges";
+            addressSection.Add("Postanschrift", line(c.Mailing));
+            addressSection.Add("Geschäftlich", line(c.Business));
+            addressSection.Add("Privat", line(c.Home));
+            addressSection.Add("Weitere", line(c.Other));
+            d.Add(addressSection);
+            DetailSection otherSection = new DetailSection();
+            otherSection.Title = "Sonstiges";
             // CategoriesText is filled only by Prepare, so Prepare must run before this or the
             // section gets no row and is dropped.
-            sSec.Add("Kategorien", c.CategoriesText);
-            d.Add(sSec);
+            otherSection.Add("Kategorien", c.CategoriesText);
+            d.Add(otherSection);
             return d;
         }
     }

@@ -1629,7 +1629,7 @@ namespace EtikettenDruck
         void AddAddressItems(ToolStripItemCollection items, Contact c)
         {
             AddressKind kind = settings.AddressKind;
-            bool override_ = !c.GetAddress(kind).IsEmpty;
+            bool hasAddress = !c.GetAddress(kind).IsEmpty;
             AddressKind active = c.EffectiveKind(kind);
             foreach (AddressKind k in c.Choices)
             {
@@ -1637,7 +1637,7 @@ namespace EtikettenDruck
                 // ToolStrip items read & as a mnemonic prefix, so it is doubled to show it as is.
                 ToolStripMenuItem item = new ToolStripMenuItem(Contact.KindName(k) + ":   " + c.Stored(k).OneLine.Replace("&", "&&"))
                 {
-                    Checked = override_ && k == active
+                    Checked = hasAddress && k == active
                 };
                 item.Click += delegate { SetAddressOverride(c, choice); };
                 items.Add(item);

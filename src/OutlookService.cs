@@ -259,12 +259,12 @@ namespace EtikettenDruck
                     // Profil lange blockieren.
                     if (type == OlExchangePublicFolder) continue;
 
-                    string deleted = null;
+                    string deletedId = null;
                     // If there is no Deleted Items folder, deletedId stays null and no folder is
                     // excluded.
-                    try { deleted = (string)store.GetDefaultFolder(OlFolderDeletedItems).EntryID; }
+                    try { deletedId = (string)store.GetDefaultFolder(OlFolderDeletedItems).EntryID; }
                     catch { }
-                    Walk(store.GetRootFolder(), result, deleted, 0);
+                    Walk(store.GetRootFolder(), result, deletedId, 0);
                 }
                 catch (Exception ex) when (!IsDisconnected(ex)) { }
             }
@@ -356,18 +356,18 @@ namespace EtikettenDruck
                 if (rows == null) break;
                 // GetArray returns rows by columns with bounds that need not start at zero. Every
                 // access is therefore offset from the lower bounds.
-                int a0 = rows.GetLowerBound(0), a1 = rows.GetUpperBound(0);
-                int b0 = rows.GetLowerBound(1);
+                int firstRow = rows.GetLowerBound(0), lastRow = rows.GetUpperBound(0);
+                int firstColumn = rows.GetLowerBound(1);
                 // An empty block ends the loop even if EndOfTable is still false, so the loop
                 // cannot spin forever.
-                if (a1 < a0) break;
+                if (lastRow < firstRow) break;
 
-                for (int r = a0; r <= a1; r++)
+                for (int r = firstRow; r <= lastRow; r++)
                 {
                     Func<string, object> raw = delegate (string name)
                     {
                         int idx;
-                        return index.TryGetValue(name, out idx) ? rows[r, b0 + idx] : null;
+                        return index.TryGetValue(name, out idx) ? rows[r, firstColumn + idx] : null;
                     };
                     Func<string, string> val = delegate (string name)
                     {
