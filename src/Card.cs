@@ -43,7 +43,6 @@ namespace EtikettenDruck
             using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 g.DrawString(number.ToString(), numberFont, Brushes.White, circle, center);
             int left = circle.Right + S(10);
-            Color muted = Theme.Muted;
             if (subtitle.Length == 0)
             {
                 TextRenderer.DrawText(g, title, titleFont, new Rectangle(left, circle.Top, Width - left - S(10), circle.Height),
@@ -56,7 +55,7 @@ namespace EtikettenDruck
                 Rectangle line = new Rectangle(left, circle.Top, Width - left - S(10), circle.Height);
                 TextRenderer.DrawText(g, title, titleFont, line, Theme.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
                 line = new Rectangle(left + size.Width + S(4), circle.Top + S(1), Math.Max(0, line.Right - left - size.Width - S(4)), circle.Height);
-                TextRenderer.DrawText(g, subtitle, subtitleFont, line, muted,
+                TextRenderer.DrawText(g, subtitle, subtitleFont, line, Theme.Muted,
                     TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
             }
             using (Pen border = new Pen(Theme.Border)) g.DrawRectangle(border, 0, 0, Width - 1, Height - 1);

@@ -152,7 +152,7 @@ namespace EtikettenDruck
                     Rectangle source = new Rectangle((photo.Width - side) / 2, (photo.Height - side) / 2, side, side);
                     // The clip is saved and restored, so only the photo is limited to the circle
                     // and the ring drawn next is not.
-                    System.Drawing.Drawing2D.GraphicsState saved = g.Save();
+                    GraphicsState saved = g.Save();
                     g.SetClip(path);
                     g.DrawImage(photo, circle, source, GraphicsUnit.Pixel);
                     g.Restore(saved);

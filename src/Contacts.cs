@@ -177,7 +177,7 @@ namespace EtikettenDruck
         /// <summary>
         /// Null means the general kind passed to EffectiveKind and GetAddress applies.
         /// </summary>
-        public Nullable<AddressKind> Override;   // einzelne Anschrift für diesen Kontakt wählen
+        public AddressKind? Override;   // einzelne Anschrift für diesen Kontakt wählen
 
         public bool Selected = true;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 
 namespace EtikettenDruck
 {
@@ -59,8 +60,8 @@ namespace EtikettenDruck
             float width = Math.Max(1f, rect.Width - 2 * settings.LabelPadding);
             // A block taller than the label starts at its top edge.
             float y = rect.Y + Math.Max(0f, (rect.Height - lines.Count * lineHeight) / 2f);
-            System.Drawing.Drawing2D.GraphicsState state = g.Save();
-            g.SetClip(rect, System.Drawing.Drawing2D.CombineMode.Intersect);
+            GraphicsState state = g.Save();
+            g.SetClip(rect, CombineMode.Intersect);
             using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.Character })
             {
                 foreach (string line in lines)

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace EtikettenDruck
@@ -229,7 +231,7 @@ namespace EtikettenDruck
             txtKunde.ReadOnly = licensed;
             btnEnroll.Visible = !licensed;
             // Enter starts a request only while the request button is visible.
-            AcceptButton = licensed ? (IButtonControl)null : btnEnroll;
+            AcceptButton = licensed ? null : btnEnroll;
         }
 
         private void ShowUpdateState()
@@ -291,7 +293,7 @@ namespace EtikettenDruck
 
         // ----- Async tasks -------------------------------------------------------------
 
-        private async System.Threading.Tasks.Task EnrollAsync()
+        private async Task EnrollAsync()
         {
             // The busy check comes first so a second click during a request does not touch the
             // settings.
@@ -299,7 +301,7 @@ namespace EtikettenDruck
             SetBusy(true);
             try
             {
-                System.Collections.Generic.KeyValuePair<bool, string> result = await license.EnrollAsync();
+                KeyValuePair<bool, string> result = await license.EnrollAsync();
                 if (!result.Key) { ShowResult(false, result.Value); return; }
                 // The pull result is ignored here; the refreshed status decides which message
                 // follows.
@@ -319,13 +321,13 @@ namespace EtikettenDruck
         /// <summary>
         /// With showResult false the status refreshes without writing to the result label.
         /// </summary>
-        private async System.Threading.Tasks.Task PullAsync(bool showResult)
+        private async Task PullAsync(bool showResult)
         {
             if (busy || !StoreKunde()) return;
             SetBusy(true);
             try
             {
-                System.Collections.Generic.KeyValuePair<bool, string> result = await license.PullAsync();
+                KeyValuePair<bool, string> result = await license.PullAsync();
                 RefreshStatus();
                 if (StatusChanged != null) StatusChanged();
                 // A failed pull is shown too, coloured red by its flag.
@@ -335,7 +337,7 @@ namespace EtikettenDruck
             finally { if (!IsDisposed) SetBusy(false); }
         }
 
-        private async System.Threading.Tasks.Task CheckUpdatesAsync()
+        private async Task CheckUpdatesAsync()
         {
             if (busy) return;
             SetBusy(true);
@@ -375,7 +377,7 @@ namespace EtikettenDruck
             {
                 lblUpdate.ForeColor = Color.FromArgb(196, 60, 60);
                 lblUpdate.Text = "Die Suche nach Updates ist fehlgeschlagen: "
-                    + ((ex is System.Threading.Tasks.TaskCanceledException) ? "Zeitüberschreitung." : ex.Message);
+                    + (ex is TaskCanceledException ? "Zeitüberschreitung." : ex.Message);
             }
             finally { if (!IsDisposed) SetBusy(false); }
         }

@@ -119,7 +119,7 @@ namespace EtikettenDruck
         int S(int value)
         {
             // Scales a 96-dpi pixel value to the screen: at 144 dpi, S(100) is 150.
-            return (int)Math.Round((double)(value * dpi / 96f));
+            return (int)Math.Round(value * dpi / 96f);
         }
 
         // ----- Lizenz, Aktualisierung -----

@@ -222,7 +222,7 @@ namespace EtikettenDruck
             string path = folder.FolderPath ?? "";
             return new FolderInfo
             {
-                Name = ((string)path).TrimStart('\\'),
+                Name = path.TrimStart('\\'),
                 EntryId = folder.EntryID,
                 StoreId = folder.StoreID
             };
