@@ -68,6 +68,7 @@ namespace EtikettenDruck
                 DetectUrls = false,
                 ScrollBars = RichTextBoxScrollBars.Vertical,
                 TabStop = false,
+                Font = textFont,
             };
             body.BackColor = Theme.Surface;
             Panel bodyPanel = new Panel {
